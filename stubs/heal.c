@@ -13,8 +13,6 @@ unsigned int GemAnalyzeAndHealCard(const char *readerName, const char *pinNumber
     *healed = 0;
     if (ret == RETURN_SUCCESS)
         ret = reader_check_pin(&r, "User", pinNumber, &triesLeft, &warningFlags);
-    if (ret == RETURN_SUCCESS && warningFlags != FLAG_NONE)
-        ret = RETURN_OPERATION_NOT_PERMITTED;
     if (ret != RETURN_SUCCESS)
         return (unsigned int)ret;
 

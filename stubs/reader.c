@@ -82,7 +82,7 @@ int reader_check_pin(struct reader *r, const char *userType, const char *pin, in
         /* blocked, even for the right pin */
         *triesLeft = 0;
         *warningFlags = FLAG_CARD_IS_BLOCK;
-        return RETURN_SUCCESS;
+        return RETURN_OPERATION_NOT_PERMITTED;
     }
     if (pin != NULL && strcmp(pin, stored) == 0)
     {
@@ -97,7 +97,10 @@ int reader_check_pin(struct reader *r, const char *userType, const char *pin, in
     *triesLeft = left;
     snprintf(value, sizeof value, "%s %d %d", stored, left, most);
     reader_set(r, key, value);
-    return reader_save(r);
+    /* a wrong pin fails the check, after the try is spent */
+    if (reader_save(r) != RETURN_SUCCESS)
+        return RETURN_UNKNOWN_ERROR;
+    return *warningFlags == FLAG_NONE ? RETURN_SUCCESS : RETURN_OPERATION_NOT_PERMITTED;
 }
 
 void reader_log(const char *logFilePath, const char *call, const char *readerName, int ret)

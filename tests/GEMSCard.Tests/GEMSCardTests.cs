@@ -110,12 +110,13 @@ namespace GEMSCardDLL.Tests
             Assert.Equal(CommonReturnCode.RETURN_INVALID_INPUT, card.MINIDriverValidateSmartCardPin(Reader, CMSSCardDLLUserType.USERTYPE_UNDEFINED, "1234", out remaining, out flags));
             Assert.Equal((-1, HSGEMMINIDriverWarningFlags.OPERATION_FAILED), (remaining, flags));
 
+            // a failed check still hands on what the card said
             for (int left = 2; left >= 0; left--)
             {
-                Assert.Equal(CommonReturnCode.RETURN_SUCCESS, card.MINIDriverValidateSmartCardPin(Reader, CMSSCardDLLUserType.USERTYPE_USER, "0000", out remaining, out flags));
+                Assert.Equal(CommonReturnCode.RETURN_OPERATION_NOT_PERMITTED, card.MINIDriverValidateSmartCardPin(Reader, CMSSCardDLLUserType.USERTYPE_USER, "0000", out remaining, out flags));
                 Assert.Equal((left, HSGEMMINIDriverWarningFlags.LOGIN_FAILED), (remaining, flags));
             }
-            Assert.Equal(CommonReturnCode.RETURN_SUCCESS, card.MINIDriverValidateSmartCardPin(Reader, CMSSCardDLLUserType.USERTYPE_USER, "1234", out remaining, out flags));
+            Assert.Equal(CommonReturnCode.RETURN_OPERATION_NOT_PERMITTED, card.MINIDriverValidateSmartCardPin(Reader, CMSSCardDLLUserType.USERTYPE_USER, "1234", out remaining, out flags));
             Assert.Equal((0, HSGEMMINIDriverWarningFlags.CARD_IS_BLOCK), (remaining, flags));
         }
 
@@ -137,6 +138,18 @@ namespace GEMSCardDLL.Tests
             Assert.True(healed);
             Assert.Equal(CommonReturnCode.RETURN_UNKNOWN_ERROR, card.GEMHealV2(Reader, "0000", ref healed));
             Assert.False(healed);
+
+            // without its native library the healer fails, and so must the call
+            string library = Path.Combine(AppContext.BaseDirectory, "GEMHeal64.dll");
+            File.Move(library, library + ".away");
+            try
+            {
+                Assert.Equal(CommonReturnCode.RETURN_DLL_UNINITIALIZED, card.GEMHealV2(Reader, "1234", ref healed));
+            }
+            finally
+            {
+                File.Move(library + ".away", library);
+            }
         }
 
         [Fact]

@@ -235,8 +235,12 @@ namespace GEMSCardDLL
             {
                 string logMessage = string.Empty;
 
-                remainingPinAttempts = -1;
-                warningFlags = HSGEMMINIDriverWarningFlags.OPERATION_FAILED;
+                // keep the attempts and flags the card gave, if the call failed
+                if (retVal == CommonReturnCode.RETURN_SUCCESS)
+                {
+                    remainingPinAttempts = -1;
+                    warningFlags = HSGEMMINIDriverWarningFlags.OPERATION_FAILED;
+                }
                 if (used.GetType() == typeof(CommonException))
                 {
                     // log the reason it failed
@@ -337,6 +341,7 @@ namespace GEMSCardDLL
                 {
                     Logger logger1 = LogManager.GetCurrentClassLogger();
                     logger1?.Warn("Failed to Initialize Gem Healer");
+                    retVal = CommonReturnCode.RETURN_DLL_UNINITIALIZED;
                 }
                 else
                 {
@@ -627,8 +632,12 @@ namespace GEMSCardDLL
                 catch (Exception used)
                 {
                     string logMessage = string.Empty;
-                    remainingPinAttempts = -1;
-                    warningFlags = HSGEMMINIDriverWarningFlags.OPERATION_FAILED;
+                    // keep the attempts and flags the card gave, if the call failed
+                    if (retVal == CommonReturnCode.RETURN_SUCCESS)
+                    {
+                        remainingPinAttempts = -1;
+                        warningFlags = HSGEMMINIDriverWarningFlags.OPERATION_FAILED;
+                    }
 
                     if (retVal == CommonReturnCode.RETURN_SUCCESS)
                         retVal = CommonReturnCode.RETURN_UNKNOWN_ERROR;
