@@ -13,8 +13,6 @@ using HSGEMHealV2;
 
 using CMSSmartCardTypes;
 
-using System.Collections.Concurrent;
-
 namespace GEMSCardDLL
 {
     public class GEMSCard : CMSSCardDLL

@@ -1,5 +1,3 @@
-using System.Security.Cryptography.X509Certificates;
-using System.Reflection.Emit;
 using HSUtils;
 
 namespace GEMSCardDLL
