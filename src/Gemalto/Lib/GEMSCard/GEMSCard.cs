@@ -77,7 +77,7 @@ namespace GEMSCardDLL
             try
             {
                 // if we have a healer, check that we initialized and uninit it
-                if (_healer != null && _healer.Initalized)
+                if (_healer != null && _healer.Initialized)
                 {
                     // try to uninit it
                     if (!_healer.Uninitialize())
@@ -263,7 +263,7 @@ namespace GEMSCardDLL
         #endregion
 
         #region GEM Healing
-        public bool IsGEMHealV2Initialized { get { return _healer != null && _healer.Initalized; } }
+        public bool IsGEMHealV2Initialized { get { return _healer != null && _healer.Initialized; } }
 
         public override SmartCardRepairStatus RepairSmartCard(string readerName, string pinNumber, string logFilePath = null)
         {
@@ -313,7 +313,7 @@ namespace GEMSCardDLL
             finally
             {
                 // we must destroy the Healer here
-                if (_healer != null && _healer.Initalized)
+                if (_healer != null && _healer.Initialized)
                 {
                     // try to uninit it
                     if (!_healer.Uninitialize())
@@ -382,7 +382,7 @@ namespace GEMSCardDLL
             finally
             {
                 // we must destroy the Healer here
-                if (_healer != null && _healer.Initalized)
+                if (_healer != null && _healer.Initialized)
                 {
                     // try to uninit it
                     if (!_healer.Uninitialize())

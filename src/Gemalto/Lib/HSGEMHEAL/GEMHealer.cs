@@ -18,7 +18,7 @@ namespace HSGEMHealV2
         GemAnalyzeAndHealCardFuncPtr _GemAnalyzeAndHealCardDelegate = null;
         #endregion
 
-        public bool Initalized { get; private set; }
+        public bool Initialized { get; private set; }
 
         public bool Initialize()
         {
@@ -33,7 +33,7 @@ namespace HSGEMHealV2
                 if (retVal != CommonReturnCode.RETURN_SUCCESS)
                     throw new CommonException("Failed to map delegate of " + DLLEXPORT_GEMANALYZEANDHEALCARD, retVal);
 
-                Initalized = true;
+                Initialized = true;
             }
             catch (Exception used)
             {
@@ -42,7 +42,7 @@ namespace HSGEMHealV2
                 logger?.Error("Exception occurred: " + used.Message + ".");
                 Uninitialize();
             }
-            return Initalized;
+            return Initialized;
         }
 
         public bool Uninitialize()
@@ -54,19 +54,19 @@ namespace HSGEMHealV2
                     NativeLibrary.Free(_hModule);
                 _hModule = IntPtr.Zero;
                 _GemAnalyzeAndHealCardDelegate = null;
-                Initalized = false;
+                Initialized = false;
             }
             catch (Exception used)
             {
                 Logger logger = LogManager.GetCurrentClassLogger();
                 logger?.Error("Exception occurred: " + used.Message + ".");
             }
-            return !Initalized;
+            return !Initialized;
         }
 
         public uint GemAnalyzeAndHealCard(string readerName, string pinNumber, ref bool healed)
         {
-            if (!Initalized)
+            if (!Initialized)
                 throw new CommonException("GemHeal object not init'd yet", CommonReturnCode.RETURN_DLL_UNINITIALIZED);
 
             return _GemAnalyzeAndHealCardDelegate(readerName, pinNumber, ref healed);
