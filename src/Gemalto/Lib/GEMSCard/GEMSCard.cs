@@ -82,8 +82,8 @@ namespace GEMSCardDLL
                     // try to uninit it
                     if (!_healer.Uninitialize())
                     {
-                        Logger logger1 = LogManager.GetCurrentClassLogger();
-                        logger1?.Warn(new CommonException(GEMSCardResources.GEMHEALINITFAIL).Message);
+                        Logger logger = LogManager.GetCurrentClassLogger();
+                        logger?.Warn(new CommonException(GEMSCardResources.GEMHEALINITFAIL).Message);
                     }
                 }
 
@@ -111,8 +111,8 @@ namespace GEMSCardDLL
                     retVal = CommonReturnCode.RETURN_UNKNOWN_ERROR;
 
                 // log the error, if we have a logger
-                Logger logger1 = LogManager.GetCurrentClassLogger();
-                logger1?.Error(logMessage);
+                Logger logger = LogManager.GetCurrentClassLogger();
+                logger?.Error(logMessage);
             }
             return retVal;
         }
@@ -187,8 +187,8 @@ namespace GEMSCardDLL
                 }
 
                 // log the error, if we have a logger
-                Logger logger1 = LogManager.GetCurrentClassLogger();
-                logger1?.Error(logMessage);
+                Logger logger = LogManager.GetCurrentClassLogger();
+                logger?.Error(logMessage);
             }
             return retVal;
         }
@@ -255,8 +255,8 @@ namespace GEMSCardDLL
                 }
 
                 // log the error, if we have a logger
-                Logger logger1 = LogManager.GetCurrentClassLogger();
-                logger1?.Error(logMessage);
+                Logger logger = LogManager.GetCurrentClassLogger();
+                logger?.Error(logMessage);
             }
             return retVal;
         }
@@ -275,8 +275,8 @@ namespace GEMSCardDLL
                 _healer = new GEMHealer();
                 if (!_healer.Initialize())
                 {
-                    Logger logger1 = LogManager.GetCurrentClassLogger();
-                    logger1?.Warn("Failed to Initialize Gem Healer");
+                    Logger logger = LogManager.GetCurrentClassLogger();
+                    logger?.Warn("Failed to Initialize Gem Healer");
                     retVal = SmartCardRepairStatus.INVALIDOPERATION;
                 }
                 else
@@ -304,8 +304,8 @@ namespace GEMSCardDLL
                 }
 
                 // log the error, if we have a logger
-                Logger logger1 = LogManager.GetCurrentClassLogger();
-                logger1?.Error(logMessage);
+                Logger logger = LogManager.GetCurrentClassLogger();
+                logger?.Error(logMessage);
 
                 if (retVal == SmartCardRepairStatus.UNDETERMINED)
                     retVal = SmartCardRepairStatus.INVALIDOPERATION;
@@ -318,8 +318,8 @@ namespace GEMSCardDLL
                     // try to uninit it
                     if (!_healer.Uninitialize())
                     {
-                        Logger logger1 = LogManager.GetCurrentClassLogger();
-                        logger1?.Warn(new CommonException(GEMSCardResources.GEMHEALINITFAIL).Message);
+                        Logger logger = LogManager.GetCurrentClassLogger();
+                        logger?.Warn(new CommonException(GEMSCardResources.GEMHEALINITFAIL).Message);
                     }
                     _healer = null;
                 }
@@ -337,8 +337,8 @@ namespace GEMSCardDLL
                 _healer = new GEMHealer();
                 if (!_healer.Initialize())
                 {
-                    Logger logger1 = LogManager.GetCurrentClassLogger();
-                    logger1?.Warn("Failed to Initialize Gem Healer");
+                    Logger logger = LogManager.GetCurrentClassLogger();
+                    logger?.Warn("Failed to Initialize Gem Healer");
                     retVal = CommonReturnCode.RETURN_DLL_UNINITIALIZED;
                 }
                 else
@@ -387,8 +387,8 @@ namespace GEMSCardDLL
                     // try to uninit it
                     if (!_healer.Uninitialize())
                     {
-                        Logger logger1 = LogManager.GetCurrentClassLogger();
-                        logger1?.Warn(new CommonException(GEMSCardResources.GEMHEALINITFAIL).Message);
+                        Logger logger = LogManager.GetCurrentClassLogger();
+                        logger?.Warn(new CommonException(GEMSCardResources.GEMHEALINITFAIL).Message);
                     }
                     _healer = null;
                 }

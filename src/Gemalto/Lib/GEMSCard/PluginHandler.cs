@@ -25,13 +25,13 @@ namespace GEMSCardDLL
                     // check to see if we havent instantiated yet, if so, then do it
                     if (_GEMSCardInstance == null)
                     {
-                        GEMSCard newGCor = new GEMSCard();
-                        retVal = newGCor.InitializeProcessor(initializeArguments);
+                        GEMSCard newProcessor = new GEMSCard();
+                        retVal = newProcessor.InitializeProcessor(initializeArguments);
                         if(retVal != CommonReturnCode.RETURN_SUCCESS)
                             throw new CommonException(GEMSCardResources.GEMINITFAILED, retVal);
 
                         // set the static instance...at this point we should be all set up
-                        _GEMSCardInstance = newGCor;
+                        _GEMSCardInstance = newProcessor;
 
                         // everything succeeded- set all the flags
                         newFlags = SCardProcessorPluginFlags.PROCESSOR_ISINITIALIZED;
