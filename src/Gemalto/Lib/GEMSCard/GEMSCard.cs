@@ -490,8 +490,6 @@ namespace GEMSCardDLL
         protected CommonReturnCode onCPPGetSmartCardInformation(string readerName, out string ATRString, out string serialNumber, string logFilePath)
         {
             CommonReturnCode retVal = CommonReturnCode.RETURN_SUCCESS;
-            string currentDll = string.Empty;
-            string currentFunction = string.Empty;
             IntPtr ATRStr = IntPtr.Zero;
             uint ATRStrSz = 0;
             IntPtr serialNoStr = IntPtr.Zero;
@@ -582,8 +580,6 @@ namespace GEMSCardDLL
         protected CommonReturnCode onCPPMINIDriverValidateSmartCardPin(string readerName, CMSSCardDLLUserType userType, string pinNumber, out int remainingPinAttempts, out HSGEMMINIDriverWarningFlags warningFlags, string logFilePath)
         {
             CommonReturnCode retVal = CommonReturnCode.RETURN_SUCCESS;
-            string currentDll = string.Empty;
-            string currentFunction = string.Empty;
             int remainPinAttempts = 0;
             HSGEMMINIDriverWarningFlags warnFlags = HSGEMMINIDriverWarningFlags.NONE;
 
